@@ -9,7 +9,6 @@ using UglyToad.PdfPig.Content;
 using J2N.Text;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Ja;
-using Lucene.Net.Analysis.Ja.TokenAttributes;
 using Lucene.Net.Analysis.TokenAttributes;
 using Lucene.Net.Analysis.Util;
 using Lucene.Net.QueryParsers.Classic;
