@@ -310,6 +310,91 @@ PRAGMA user_version=2;";
         return new(r.GetInt64(0),r.GetInt64(1),r.GetInt64(2),r.GetInt32(3));
     }
 
+    /// <summary>
+    /// The stored size and last-write ticks of a root's documents, keyed by path with the same
+    /// case-insensitive comparison as the path column, so a pass can tell unchanged files.
+    /// </summary>
+    public Dictionary<string, (long Size, long ModifiedTicks)> GetDocuments(int rootId)
+    {
+        var result = new Dictionary<string, (long Size, long ModifiedTicks)>(StringComparer.OrdinalIgnoreCase);
+        using var conn = Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT path,size_bytes,modified_ticks FROM documents WHERE root_id=@root;";
+        cmd.Parameters.AddWithValue("@root", rootId);
+        using var r = cmd.ExecuteReader();
+        while (r.Read()) result[r.GetString(0)] = (r.GetInt64(1), r.GetInt64(2));
+        return result;
+    }
+
+    /// <summary>
+    /// Inserts or updates one document with its normalized keys; the FTS triggers follow the key
+    /// columns. seen_scan marks it as seen by the pass named by scan.
+    /// </summary>
+    public void SaveDocument(int rootId, string path, long size, long modifiedTicks, ExtractionResult extracted, string scan)
+    {
+        using var conn = Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = @"INSERT INTO documents(root_id,path,name,extension,size_bytes,modified_ticks,content,summary,
+  extraction_status,indexed_utc,seen_scan,name_key,path_key,content_key)
+VALUES(@root,@path,@name,@ext,@size,@ticks,@content,@summary,@status,@utc,@scan,@nameKey,@pathKey,@contentKey)
+ON CONFLICT(path) DO UPDATE SET root_id=excluded.root_id,path=excluded.path,name=excluded.name,
+  extension=excluded.extension,size_bytes=excluded.size_bytes,modified_ticks=excluded.modified_ticks,
+  content=excluded.content,summary=excluded.summary,extraction_status=excluded.extraction_status,
+  indexed_utc=excluded.indexed_utc,seen_scan=excluded.seen_scan,name_key=excluded.name_key,
+  path_key=excluded.path_key,content_key=excluded.content_key;";
+        var name = Path.GetFileName(path);
+        cmd.Parameters.AddWithValue("@root", rootId);
+        cmd.Parameters.AddWithValue("@path", path);
+        cmd.Parameters.AddWithValue("@name", name);
+        cmd.Parameters.AddWithValue("@ext", Path.GetExtension(path).ToLowerInvariant());
+        cmd.Parameters.AddWithValue("@size", size);
+        cmd.Parameters.AddWithValue("@ticks", modifiedTicks);
+        cmd.Parameters.AddWithValue("@content", extracted.Text);
+        cmd.Parameters.AddWithValue("@summary", extracted.Summary);
+        cmd.Parameters.AddWithValue("@status", extracted.Status);
+        cmd.Parameters.AddWithValue("@utc", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture));
+        cmd.Parameters.AddWithValue("@scan", scan);
+        cmd.Parameters.AddWithValue("@nameKey", SearchText.Normalize(name));
+        cmd.Parameters.AddWithValue("@pathKey", SearchText.Normalize(path));
+        cmd.Parameters.AddWithValue("@contentKey", SearchText.Normalize(extracted.Text));
+        cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>Keeps an unchanged document by marking it as seen by the pass named by scan.</summary>
+    public void MarkSeen(string path, string scan)
+    {
+        using var conn = Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "UPDATE documents SET seen_scan=@scan WHERE path=@path;";
+        cmd.Parameters.AddWithValue("@scan", scan);
+        cmd.Parameters.AddWithValue("@path", path);
+        cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>
+    /// Deletes the root's documents that the pass named by scan did not see, whose files are gone,
+    /// and returns how many there were.
+    /// </summary>
+    public int DeleteUnseen(int rootId, string scan)
+    {
+        using var conn = Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "DELETE FROM documents WHERE root_id=@root AND seen_scan<>@scan;";
+        cmd.Parameters.AddWithValue("@root", rootId);
+        cmd.Parameters.AddWithValue("@scan", scan);
+        return cmd.ExecuteNonQuery();
+    }
+
+    public void MarkIndexed(int rootId)
+    {
+        using var conn = Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "UPDATE roots SET indexed_utc=@utc WHERE id=@root;";
+        cmd.Parameters.AddWithValue("@utc", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture));
+        cmd.Parameters.AddWithValue("@root", rootId);
+        cmd.ExecuteNonQuery();
+    }
+
     public SearchPage Search(string query, string extension, int page,
                              int? matchFilter = null, SearchQueryMode mode = SearchQueryMode.Auto)
     {
