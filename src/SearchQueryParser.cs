@@ -22,7 +22,7 @@ public static class SearchQueryParser
     /// the trailing lookahead rejects 10mmx.
     /// </summary>
     private static readonly Regex MeasurementExpression = new(
-        @"(?<![\p{L}\d])(?:[\u3400-\u9fff\u30a0-\u30ffー]{1,20})?\d+(?:\.\d+)?\s*" + UnitPattern +
+        @"(?<![a-zA-Z0-9])(?:[\u3400-\u9fff\u30a0-\u30ffー]{1,20})?\d+(?:\.\d+)?\s*" + UnitPattern +
         @"(?:(?:を)?(?:超過|超える|上回る|未満|以上|以下|以内|超))?(?![a-zA-Z0-9])",
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
     /// <summary>

@@ -150,8 +150,8 @@ public static class SearchRanking
             {
                 var firstLo = occurrences[lo].Start;
                 // Occurrences are sorted by start, not by end, so an earlier occurrence can end
-                // later. The window's end is therefore the later of the two ends.
-                var span = Math.Max(added.End, occurrences[lo].End) - firstLo;
+                // later. The window's end is therefore the latest end in it.
+                var span = occurrences.GetRange(lo, hi - lo + 1).Max(o => o.End) - firstLo;
                 if (unique > best.Conditions
                     || (unique == best.Conditions && span < best.Span))
                     best = new FieldMatch(unique, span, firstLo);

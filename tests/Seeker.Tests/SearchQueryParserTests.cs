@@ -15,6 +15,7 @@ public class SearchQueryParserTests
     {
         Assert.Equal(["配管", "設計"], SearchQueryParser.Parse("配管の設計について", SearchQueryMode.Natural));
         Assert.Equal(["圧力10MPa以上", "配管"], SearchQueryParser.Parse("圧力10MPa以上の配管について", SearchQueryMode.Natural));
+        Assert.Equal(["配管", "圧力10MPa以上"], SearchQueryParser.Parse("配管の圧力10MPa以上について", SearchQueryMode.Natural));
         Assert.Equal(["配管設計基準", "ab-12"], SearchQueryParser.Parse("配管設計基準とab-12", SearchQueryMode.Natural));
     }
 
