@@ -16,8 +16,6 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.DependencyInjection;
 using Seeker;
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
 
 // ピュアC#（Blazor不使用）でローカルファイル全文検索Webアプリ。
 // ローカル通信のみ（20801番ポートをlocalhostで公開）。外部通信なし。
