@@ -48,7 +48,7 @@ public static class SearchRanking
             // Example: a normalized term "3 mm" gives quantity "3mm". Variants then adds "3mm" and
             // "3 mm", and because the unit is mm it also adds each katakana unit both joined to
             // the number and spaced from it.
-            var quantity = System.Text.RegularExpressions.Regex.Replace(match.Value, @"\s+", "");
+            var quantity = Regex.Replace(match.Value, @"\s+", "");
             spellings.Add(normalized[..match.Index]
                 + quantity
                 + normalized[(match.Index + match.Length)..]);
@@ -85,7 +85,7 @@ public static class SearchRanking
         {
             // An empty spelling would match at every index, so it is skipped.
             if (spelling.Length == 0) continue;
-            var quantity = Number.Match(spelling);
+            var number = Number.Match(spelling);
             for (int from = 0; from < text.Length && found.Count < cap;)
             {
                 int at = text.IndexOf(spelling, from, StringComparison.Ordinal);
@@ -93,9 +93,9 @@ public static class SearchRanking
 
                 // A number never matches inside a bigger one: 20 is not 200.
                 var whole = true;
-                if (quantity.Success)
+                if (number.Success)
                 {
-                    int start = at + quantity.Index, after = start + quantity.Length;
+                    int start = at + number.Index, after = start + number.Length;
                     // A hit is rejected when a digit or a dot touches the number on either side.
                     // Example: spelling "20mm" found in "120mm" at index 1 has '1' before it, so
                     // the hit is dropped.

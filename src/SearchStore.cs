@@ -466,12 +466,11 @@ ON CONFLICT(path) DO UPDATE SET root_id=excluded.root_id,path=excluded.path,name
                    "       d.name_key,d.path_key,d.content_key" +
                    join+(matchFilter.HasValue?matchExt:extFilter)+
                    "\nORDER BY r.matched DESC,\r\n         CASE WHEN d.name_key LIKE @priority ESCAPE '\\' THEN 0\r\n              WHEN d.path_key LIKE @priority ESCAPE '\\' THEN 1\r\n              ELSE 2 END,\r\n         d.name COLLATE NOCASE, d.id\r\nLIMIT @limit OFFSET @offset;";
-        var hitsPage=new List<(SearchHit hit,SearchRanking.Rank rank)>();
+        var candidates=new List<(SearchHit hit,SearchRanking.Rank rank)>();
         // Computed in long so a large page number cannot overflow; page 0 or a negative page
         // clamps to offset 0.
         var offset=Math.Max(0L,(page-1)*(long)PageSize);
         // Read a wider ordered slice, then rank it by proximity in C#.
-        var limit=ProximityCandidateLimit;
         using (var cmd=conn.CreateCommand())
         {
             cmd.CommandText=sql; BindTerms(cmd,keys,ext);
@@ -479,15 +478,15 @@ ON CONFLICT(path) DO UPDATE SET root_id=excluded.root_id,path=excluded.path,name
             cmd.Parameters.AddWithValue("@priority","%"+EscapeLike(keys[0])+"%");
             // Candidates are always read from the top of the SQL order, never from the page
             // offset, so the in-memory ranking sees the same slice for every page.
-            cmd.Parameters.AddWithValue("@limit",limit); cmd.Parameters.AddWithValue("@offset",0);
+            cmd.Parameters.AddWithValue("@limit",ProximityCandidateLimit); cmd.Parameters.AddWithValue("@offset",0);
             using var r=cmd.ExecuteReader();
-            while(r.Read()) hitsPage.Add(ReadRankedHit(r,parsed,keys));
+            while(r.Read()) candidates.Add(ReadRankedHit(r,parsed,keys));
         }
 
         // The in-memory order refines the SQL order: matched count, then shared conditions
         // descending, then smaller span, then field priority, then name and id as tie-breakers so
         // that paging stays stable.
-        var all=hitsPage
+        var items=candidates
             .OrderByDescending(t=>t.hit.MatchedTerms)
             .ThenByDescending(t=>t.rank.SharedConditions)
             .ThenBy(t=>t.rank.Span)
@@ -500,7 +499,7 @@ ON CONFLICT(path) DO UPDATE SET root_id=excluded.root_id,path=excluded.path,name
             .Select(t=>t.hit).ToList();
         // When the requested page lies beyond the ranked candidates, continue
         // in SQL order until the page is full.
-        if (all.Count<PageSize && offset+all.Count<total) {
+        if (items.Count<PageSize && offset+items.Count<total) {
             // Continues from at least row 800, the end of the ranked slice. For example, with 1000
             // results and page 50, offset 980 skips all 800 candidates, so rows 980 to 999 come
             // straight from SQL order.
@@ -509,10 +508,10 @@ ON CONFLICT(path) DO UPDATE SET root_id=excluded.root_id,path=excluded.path,name
             cmd.CommandText=sql; BindTerms(cmd,keys,ext);
             if(matchFilter.HasValue) cmd.Parameters.AddWithValue("@match",matchFilter.Value);
             cmd.Parameters.AddWithValue("@priority","%"+EscapeLike(keys[0])+"%");
-            cmd.Parameters.AddWithValue("@limit",PageSize-all.Count); cmd.Parameters.AddWithValue("@offset",scanOffset);
-            using var r=cmd.ExecuteReader(); while(r.Read()) all.Add(ReadRankedHit(r,parsed,keys).Hit);
+            cmd.Parameters.AddWithValue("@limit",PageSize-items.Count); cmd.Parameters.AddWithValue("@offset",scanOffset);
+            using var r=cmd.ExecuteReader(); while(r.Read()) items.Add(ReadRankedHit(r,parsed,keys).Hit);
         }
-        return new(all,total,page,PageSize,sw.ElapsedMilliseconds,parsed,distribution,matchFilter);
+        return new(items,total,page,PageSize,sw.ElapsedMilliseconds,parsed,distribution,matchFilter);
     }
 
     /// <summary>
@@ -521,16 +520,16 @@ ON CONFLICT(path) DO UPDATE SET root_id=excluded.root_id,path=excluded.path,name
     /// normalized keys.
     /// </summary>
     private static (SearchHit Hit,SearchRanking.Rank Rank) ReadRankedHit(SqliteDataReader r,IReadOnlyList<string> parsed,string[] keys){
-        var nm=r.GetString(1); var pa=r.GetString(2); var content=r.GetString(4); var saved=r.GetString(5);
-        var nk=r.GetString(10); var pk=r.GetString(11); var ck=r.GetString(12);
+        var content=r.GetString(4); var savedSummary=r.GetString(5);
+        var nameKey=r.GetString(10); var pathKey=r.GetString(11); var contentKey=r.GetString(12);
         // The field label is the first of file name, path or body in which some key meets a
         // condition; body is the default.
-        var rank=SearchRanking.Evaluate(nk,pk,ck,keys); var field=SearchRanking.Field(nk,keys).Conditions>0?"ファイル名":SearchRanking.Field(pk,keys).Conditions>0?"パス":"本文";
-        var snip=MakeSnippet(content,saved,parsed,rank.ContentStart);
-        var h=new SearchHit(r.GetInt64(0),nm,pa,r.GetString(3),snip,field,r.GetString(6),r.GetInt64(7),
-            new DateTime(r.GetInt64(8),DateTimeKind.Utc).ToString("yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture),
+        var rank=SearchRanking.Evaluate(nameKey,pathKey,contentKey,keys); var field=SearchRanking.Field(nameKey,keys).Conditions>0?"ファイル名":SearchRanking.Field(pathKey,keys).Conditions>0?"パス":"本文";
+        var snippet=MakeSnippet(content,savedSummary,parsed,rank.ContentStart);
+        var hit=new SearchHit(r.GetInt64(0),r.GetString(1),r.GetString(2),r.GetString(3),snippet,field,r.GetString(6),r.GetInt64(7),
+            new DateTime(r.GetInt64(8),DateTimeKind.Utc).ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),
             r.GetInt32(9),rank.SharedConditions,rank.Span==int.MaxValue?0:rank.Span);
-        return (h,rank);
+        return (hit,rank);
     }
 
     private static void BindTerms(SqliteCommand cmd,string[] keys,string ext)
